@@ -325,7 +325,7 @@ namespace MyTrans2013
                 _UserPwd = xDr["UserPwd"].ToString();
                 try
                 {
-                    _UserPwd = gFunction.EncryptDecryptNew.Decrypt(_UserPwd.Substring(0, 16)) + gFunction.EncryptDecryptNew.Decrypt(_UserPwd.Substring(16));
+                    _UserPwd = gFunction.EncryptDecrypt.Decrypt(_UserPwd.Substring(0, 16)) + gFunction.EncryptDecrypt.Decrypt(_UserPwd.Substring(16));
                 }
                 catch
                 { }

@@ -5,7 +5,7 @@ using SQLDAL;
 
 namespace SQLDAL
 {
-	public class SQLFactory {		
+	public partial class SQLFactory {		
 		public SQLFactory() {
 		}
 		
@@ -27,31 +27,6 @@ namespace SQLDAL
 				cnn.Close();
 			}
 		}
-		public DataSet GetDataSet(string MyText){
-			DataSet ds = new DataSet();
-			SqlConnection cnn = new SqlConnection();
-			try
-			{
-				cnn.ConnectionString = SQLHelper.CONN_SQL();
-				cnn.Open();
-				SqlCommand cmd = new SqlCommand();
-				cmd.Connection = cnn;
-				cmd.CommandText = MyText;
-				cmd.CommandType = CommandType.Text;
-				SqlDataAdapter adapter = new SqlDataAdapter(cmd);
-				adapter.Fill(ds);
-				return ds;
-			}
-			catch(Exception ex)
-			{
-				throw ex;
-			}
-			finally
-			{
-				cnn.Close();
-			}
-		}
-
 		public SqlDataReader GetRecordset(CommandType cmdType, string cmdText, params SqlParameter[] cmdParms){
 			SqlDataReader dr = SQLHelper.ExecuteReader(SQLHelper.CONN_SQL(), cmdType, cmdText, cmdParms);
 			return dr;

@@ -22,6 +22,14 @@ namespace SQLDAL
 
         public static string CONN_SQL()
         {
+            return CONN_SQL("SQLConnString");
+        }
+
+        /// <summary>
+        /// The connection-string entry of that name, its pwd decrypted.
+        /// </summary>
+        public static string CONN_SQL(string entryName)
+        {
             string exeFile = System.Reflection.Assembly.GetEntryAssembly().Location;
 
             string exeConfigPath = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
@@ -29,7 +37,7 @@ namespace SQLDAL
             Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             ConnectionStringsSection constrSection = config.GetSection("connectionStrings") as ConnectionStringsSection;
 
-            string[] sList = constrSection.ConnectionStrings["SQLConnString"].ConnectionString.Split(';');
+            string[] sList = constrSection.ConnectionStrings[entryName].ConnectionString.Split(';');
             string rStr = "";
 
             for (int i = 0; i < sList.Length; i++)
@@ -66,6 +74,15 @@ namespace SQLDAL
             SqlCommand cmd = new SqlCommand();
             PrepareCommand(cmd, trans.Connection, trans, cmdType, cmdText, cmdParms);
             int val = cmd.ExecuteNonQuery();
+            cmd.Parameters.Clear();
+            return val;
+        }
+
+        public static object ExecuteScalar(SqlTransaction trans, CommandType cmdType, string cmdText, params SqlParameter[] cmdParms)
+        {
+            SqlCommand cmd = new SqlCommand();
+            PrepareCommand(cmd, trans.Connection, trans, cmdType, cmdText, cmdParms);
+            object val = cmd.ExecuteScalar();
             cmd.Parameters.Clear();
             return val;
         }

@@ -21,6 +21,16 @@ namespace SQLDAL
         public static  bool isConter = true;/* 默认true:数据库连接正常、false：数据库连接不上。*/
 
         /// <summary>
+        /// The SQLConnString entry, read when used.
+        /// </summary>
+        private static string connectionString { get { return SQLHelper.CONN_SQL(); } }
+
+        /// <summary>
+        /// The SQLConnStringHW entry of the *HW methods, read when used.
+        /// </summary>
+        private static string connectionString1 { get { return SQLHelper.CONN_SQL("SQLConnStringHW"); } }
+
+        /// <summary>
         /// Always returns string.Empty; sqlStr is not used.
         /// </summary>
         public static string GetStringFromDB(string sqlStr)
@@ -60,18 +70,18 @@ namespace SQLDAL
 
                         if (result == 1)
                         {
-                            count = SqlHelper.ExecuteNonQuery(trans, CommandType.Text, cmd.Value.ToString());
+                            count = SQLHelper.ExecuteNonQuery(trans, CommandType.Text, cmd.Value.ToString());
                         }
                         if (result == 3)
                         {
-                            object o = SqlHelper.ExecuteScalar(trans, CommandType.Text, cmd.Value.ToString());
+                            object o = SQLHelper.ExecuteScalar(trans, CommandType.Text, cmd.Value.ToString());
                             // A null scalar throws here, and the rollback below undoes every
                             // statement already run.
                             count = int.Parse(o.ToString());
                         }
                         if (result == 4)
                         {
-                            count = SqlHelper.ExecuteNonQuery(trans, CommandType.Text, cmd.Value.ToString());
+                            count = SQLHelper.ExecuteNonQuery(trans, CommandType.Text, cmd.Value.ToString());
                         }
                     }
                     #endregion
@@ -135,7 +145,7 @@ namespace SQLDAL
                 SqlTransaction trans = conn.BeginTransaction();
                 try
                 {
-                    int rows = SqlHelper.ExecuteNonQuery(trans, CommandType.Text, sqlStr);
+                    int rows = SQLHelper.ExecuteNonQuery(trans, CommandType.Text, sqlStr);
 
                     trans.Commit();
                     result= rows.ToString();
@@ -167,7 +177,7 @@ namespace SQLDAL
                 SqlTransaction trans = conn.BeginTransaction();
                 try
                 {
-                    int rows = SqlHelper.ExecuteNonQuery(trans, CommandType.Text, sqlStr);
+                    int rows = SQLHelper.ExecuteNonQuery(trans, CommandType.Text, sqlStr);
 
                     trans.Commit();
                     result = rows.ToString();
