@@ -1,8 +1,10 @@
 #!/usr/bin/env bash
 # Builds everything and runs the tests on a clean checkout: installs what the machine lacks,
-# builds the solution, runs the tests under Mono in a virtual X display.
+# builds the solution, starts the stand-ins the tests need, runs the tests under Mono in a
+# virtual X display, and stops what it started.
 set -euo pipefail
 cd "$(dirname "$0")"
+root=$(pwd)
 
 need=()
 for pair in mono:mono-devel xvfb-run:xvfb xauth:xauth; do
@@ -14,6 +16,26 @@ if [ ${#need[@]} -gt 0 ]; then
 fi
 
 dotnet build AccessControl.sln
+
+run=$root/.run
+rm -rf "$run" && mkdir -p "$run"
+pids=()
+cleanup() { for p in "${pids[@]}"; do kill "$p" 2>/dev/null || true; done; wait 2>/dev/null || true; }
+trap cleanup EXIT
+
+wait_port() {
+    for _ in $(seq 1 100); do
+        (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0
+        sleep 0.2
+    done
+    echo "nothing listens on port $1" >&2
+    return 1
+}
+
+# SQL Server stand-in on a new database made from sql/schema.sql.
+dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 14330 "$run/door.db" sql/schema.sql > "$run/sqlserver.log" 2>&1 &
+pids+=($!)
+wait_port 14330
 
 export MONO_IOMAP=all
 xvfb-run -a dotnet test tests/Tests.csproj --no-build
