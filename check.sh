@@ -7,7 +7,7 @@ cd "$(dirname "$0")"
 root=$(pwd)
 
 need=()
-for pair in mono:mono-devel xvfb-run:xvfb xauth:xauth; do
+for pair in mono:mono-devel xvfb-run:xvfb xauth:xauth mariadbd:mariadb-server; do
     command -v "${pair%%:*}" >/dev/null || need+=("${pair#*:}")
 done
 if [ ${#need[@]} -gt 0 ]; then
@@ -36,6 +36,16 @@ wait_port() {
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 14330 "$run/door.db" sql/schema.sql > "$run/sqlserver.log" 2>&1 &
 pids+=($!)
 wait_port 14330
+
+# MariaDB on a private data folder, with the database door, its user and the schema.
+mariadb-install-db --no-defaults --user=root --datadir="$run/mysql" --auth-root-authentication-method=normal > "$run/mysql-install.log" 2>&1
+mariadbd --no-defaults --user=root --datadir="$run/mysql" --socket="$run/mysql.sock" --pid-file="$run/mysql.pid" \
+    --port=13306 --bind-address=127.0.0.1 --skip-name-resolve --skip-log-bin > "$run/mysql.log" 2>&1 &
+pids+=($!)
+wait_port 13306
+mariadb --no-defaults -uroot --socket="$run/mysql.sock" -e "CREATE DATABASE door;
+    CREATE USER 'door'@'%' IDENTIFIED BY 'door123'; GRANT ALL ON door.* TO 'door'@'%';"
+mariadb --no-defaults -uroot --socket="$run/mysql.sock" door < sql/schema.sql
 
 export MONO_IOMAP=all
 xvfb-run -a dotnet test tests/Tests.csproj --no-build

@@ -15,6 +15,11 @@ namespace Tests
             foreach (string sql in sqls) new SQLFactory().ExecSQL(sql);
         }
 
+        public static void SetEdition(string xVer)
+        {
+            Run("Delete from sVersion", "Insert into sVersion(xVer, xRemark, xEnabled) Values('" + xVer + "', 'remark', 1)");
+        }
+
         public static DataTable Rows(string sql)
         {
             return new SQLFactory().GetDataSet(sql).Tables[0];

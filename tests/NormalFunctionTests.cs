@@ -31,11 +31,6 @@ namespace Tests
             Process.Start(new ProcessStartInfo("ln", "-sf c:/sVersion.ini \"c:\\sVersion.ini\"") { UseShellExecute = false }).WaitForExit();
         }
 
-        public static void SetEdition(string xVer)
-        {
-            Db.Run("Delete from sVersion", "Insert into sVersion(xVer, xRemark, xEnabled) Values('" + xVer + "', 'remark', 1)");
-        }
-
         [Fact]
         public void GetVersion_imports_sVersion_ini_once_and_names_the_edition()
         {
@@ -49,7 +44,7 @@ namespace Tests
             Assert.Equal("7878-标准门禁管理软件 @绿色版", nf.GetVersion());
             Assert.Equal(2, Db.Rows("Select * from sVersion").Rows.Count);
 
-            SetEdition("5555");
+            Db.SetEdition("5555");
             Assert.Equal("5555-remark", nf.GetVersion());
             Db.Run("Delete from sVersion");
             Assert.Equal("", nf.GetVersion());

@@ -67,10 +67,10 @@ namespace Tests
         [Fact]
         public void ParseOperaCode_wording_follows_the_edition()
         {
-            NormalFunctionTests.SetEdition("78786");
+            Db.SetEdition("78786");
             Assert.Equal("上锁", new gf::gFunction.Trade().ParseOperaCode(5));
             Assert.Equal("上锁", new gFunction.Trade().ParseOperaCode(5));
-            NormalFunctionTests.SetEdition("7878");
+            Db.SetEdition("7878");
             Assert.Equal("胁迫码开门", new gf::gFunction.Trade().ParseOperaCode(5));
             Assert.Equal("胁迫码开门", new gFunction.Trade().ParseOperaCode(5));
             Assert.Equal("99", new gFunction.Trade().ParseOperaCode(99));
