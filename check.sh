@@ -7,7 +7,7 @@ cd "$(dirname "$0")"
 root=$(pwd)
 
 need=()
-for pair in mono:mono-devel xvfb-run:xvfb xauth:xauth mariadbd:mariadb-server; do
+for pair in mono:mono-devel xvfb-run:xvfb xauth:xauth mariadbd:mariadb-server socat:socat gcc:gcc; do
     command -v "${pair%%:*}" >/dev/null || need+=("${pair#*:}")
 done
 if [ ${#need[@]} -gt 0 ]; then
@@ -46,6 +46,11 @@ wait_port 13306
 mariadb --no-defaults -uroot --socket="$run/mysql.sock" -e "CREATE DATABASE door;
     CREATE USER 'door'@'%' IDENTIFIED BY 'door123'; GRANT ALL ON door.* TO 'door'@'%';"
 mariadb --no-defaults -uroot --socket="$run/mysql.sock" door < sql/schema.sql
+
+# The modem-line shim lets Mono's SerialPort open the pseudo-terminals socat links to the
+# controller stand-in (the tests start both).
+gcc -shared -fPIC -o "$run/libmodemlines.so" stubs/native/modemlines.c -ldl
+export LD_PRELOAD=$run/libmodemlines.so
 
 export MONO_IOMAP=all
 xvfb-run -a dotnet test tests/Tests.csproj --no-build

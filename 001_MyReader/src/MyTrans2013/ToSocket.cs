@@ -249,7 +249,7 @@ namespace MyTrans2013
             {
                 if (ex.NativeErrorCode.Equals(10035))
                 {
-                    if (xSocket.Poll(1000000, SelectMode.SelectWrite))
+                    if (xSocket.Poll(1000000, SelectMode.SelectWrite) && xSocket.Connected)
                         xSocket.Blocking = true;
                     else
                         return false;
@@ -296,7 +296,7 @@ namespace MyTrans2013
             {
                 if (ex.NativeErrorCode.Equals(10035))
                 {
-                    if (xSocket.Poll(1000000, SelectMode.SelectWrite))
+                    if (xSocket.Poll(1000000, SelectMode.SelectWrite) && xSocket.Connected)
                         xSocket.Blocking = true;
                     else
                         return false;

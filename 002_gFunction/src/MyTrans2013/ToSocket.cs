@@ -111,7 +111,7 @@ namespace MyTrans2013
             {
                 if (ex.NativeErrorCode.Equals(10035))
                 {
-                    if (this.xSocket.Poll(1000000, SelectMode.SelectWrite))
+                    if (this.xSocket.Poll(1000000, SelectMode.SelectWrite) && this.xSocket.Connected)
                     {
                         this.xSocket.Blocking = true;
                         return true;
