@@ -17,6 +17,13 @@ fi
 
 dotnet build AccessControl.sln
 
+# The native stand-ins (card readers, port list), named as the DllImports name them, beside each program.
+for out in tests/bin/Debug/net48; do
+    gcc -shared -fPIC -o "$out/dcrf32.dll" stubs/native/dcrf32.c
+    gcc -shared -fPIC -o "$out/mwrf32.dll" stubs/native/mwrf32.c
+    gcc -shared -fPIC -o "$out/winspool.drv" stubs/native/winspool.c
+done
+
 run=$root/.run
 rm -rf "$run" && mkdir -p "$run"
 pids=()
