@@ -4,7 +4,7 @@
 // sp_executesql with parameters, begin/commit/rollback, and results as COLMETADATA/ROW/DONE or an
 // ERROR token.
 //
-// Usage: SqlServer PORT DBFILE [SCHEMA.sql]   (with SCHEMA, DBFILE is made anew from it)
+// Usage: SqlServer PORT DBFILE [SCHEMA.sql [DATA.sql ...]]   (with SQL files, DBFILE is made anew from them)
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -27,11 +27,12 @@ namespace SqlServerStandIn
             {
                 File.Delete(dbFile);
                 using (var cnn = Open(dbFile))
-                using (var cmd = cnn.CreateCommand())
-                {
-                    cmd.CommandText = File.ReadAllText(args[2]);
-                    cmd.ExecuteNonQuery();
-                }
+                    for (int i = 2; i < args.Length; i++)
+                        using (var cmd = cnn.CreateCommand())
+                        {
+                            cmd.CommandText = File.ReadAllText(args[i]);
+                            cmd.ExecuteNonQuery();
+                        }
             }
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();

@@ -1,10 +1,12 @@
 #!/usr/bin/env bash
-# Builds everything and runs the tests on a clean checkout: installs what the machine lacks,
-# builds the solution, starts the stand-ins the tests need, runs the tests under Mono in a
-# virtual X display, and stops what it started.
+# bash run.sh test      builds everything and runs the tests
+# bash run.sh example   builds everything and runs the example program against the stand-ins
+# On a clean checkout: installs what the machine lacks, builds the solution and the native
+# stand-ins, starts the stand-ins the run needs, runs it under Mono, and stops what it started.
 set -euo pipefail
 cd "$(dirname "$0")"
 root=$(pwd)
+mode=${1:-test}
 
 need=()
 for pair in mono:mono-devel xvfb-run:xvfb xauth:xauth mariadbd:mariadb-server socat:socat gcc:gcc; do
@@ -18,7 +20,7 @@ fi
 dotnet build AccessControl.sln
 
 # The native stand-ins (card readers, port list), named as the DllImports name them, beside each program.
-for out in tests/bin/Debug/net48; do
+for out in tests/bin/Debug/net48 examples/bin/Debug/net48; do
     gcc -shared -fPIC -o "$out/dcrf32.dll" stubs/native/dcrf32.c
     gcc -shared -fPIC -o "$out/mwrf32.dll" stubs/native/mwrf32.c
     gcc -shared -fPIC -o "$out/winspool.drv" stubs/native/winspool.c
@@ -39,10 +41,22 @@ wait_port() {
     return 1
 }
 
-# SQL Server stand-in on a new database made from sql/schema.sql.
-dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 14330 "$run/door.db" sql/schema.sql > "$run/sqlserver.log" 2>&1 &
+# SQL Server stand-in on a new database made from sql/schema.sql (and, for the example, its rows).
+data=()
+[ "$mode" = example ] && data=(examples/example-data.sql)
+dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 14330 "$run/door.db" sql/schema.sql "${data[@]}" > "$run/sqlserver.log" 2>&1 &
 pids+=($!)
 wait_port 14330
+export MONO_IOMAP=all
+
+if [ "$mode" = example ]; then
+    # A controller of version 2503 that wants the login stored in sTerminal.
+    dotnet stubs/Controller/bin/Debug/net10.0/Controller.dll 15000 2503 admin 123456 > "$run/controller.log" 2>&1 &
+    pids+=($!)
+    wait_port 15000
+    (cd examples/bin/Debug/net48 && mono Example.exe 127.0.0.1 15000 10001)
+    exit
+fi
 
 # MariaDB on a private data folder, with the database door, its user and the schema.
 mariadb-install-db --no-defaults --user=root --datadir="$run/mysql" --auth-root-authentication-method=normal > "$run/mysql-install.log" 2>&1
@@ -59,5 +73,4 @@ mariadb --no-defaults -uroot --socket="$run/mysql.sock" door < sql/schema.sql
 gcc -shared -fPIC -o "$run/libmodemlines.so" stubs/native/modemlines.c -ldl
 export LD_PRELOAD=$run/libmodemlines.so
 
-export MONO_IOMAP=all
 xvfb-run -a dotnet test tests/Tests.csproj --no-build
