@@ -70,7 +70,7 @@ namespace SqlServerStandIn
         private SqliteConnection db;
         private SqliteTransaction tran;
         private long tranId;
-        private int packetSize = 4096;
+        private const int PacketSize = 4096;
 
         public Session(TcpClient client, string dbFile)
         {
@@ -148,7 +148,7 @@ namespace SqlServerStandIn
 
         private void Send(byte[] payload)
         {
-            int max = packetSize - 8, offset = 0, id = 1;
+            int max = PacketSize - 8, offset = 0, id = 1;
             do
             {
                 int n = Math.Min(max, payload.Length - offset);
@@ -192,7 +192,7 @@ namespace SqlServerStandIn
             db = Program.Open(dbFile);
             w.EnvChange(1, TdsWriter.BVarChar("door"), TdsWriter.BVarChar("master"));
             w.EnvChange(7, TdsWriter.BVarByte(Collation), new byte[] { 0 });
-            w.EnvChange(4, TdsWriter.BVarChar(packetSize.ToString()), TdsWriter.BVarChar("4096"));
+            w.EnvChange(4, TdsWriter.BVarChar(PacketSize.ToString()), TdsWriter.BVarChar("4096"));
             var ack = new TdsWriter();
             ack.Byte(1);
             ack.Bytes(new byte[] { 0x74, 0x00, 0x00, 0x04 });
