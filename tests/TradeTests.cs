@@ -62,8 +62,14 @@ namespace Tests
         {
             foreach (var enc in Encoders())
             {
-                DateTime before = DateTime.Now;
-                byte[] frame = enc(12345, 0x1C, 0, null);
+                DateTime before, after;
+                byte[] frame;
+                do
+                {
+                    before = DateTime.Now;
+                    frame = enc(12345, 0x1C, 0, null);
+                    after = DateTime.Now;
+                } while (before.Date != after.Date);
                 byte[] data;
                 string hex = Decode(frame, 12345, out data, 1);
                 Assert.Equal(8, data.Length);
