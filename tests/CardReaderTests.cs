@@ -71,6 +71,15 @@ namespace Tests
             Assert.True(gf::gFunction.Reader.GetSnr(1, 9600, ref snr));
             Assert.Equal(CardSerial, snr);
             Assert.False(gf::gFunction.Reader.GetSnr(3, 9600, ref snr));
+            Environment.SetEnvironmentVariable("MWRF32_NOCARD", "1");
+            try
+            {
+                Assert.False(gf::gFunction.Reader.GetSnr(1, 9600, ref snr));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MWRF32_NOCARD", null);
+            }
         }
 
         [Fact]
@@ -79,7 +88,18 @@ namespace Tests
             string[] expected = Directory.GetFiles("/dev", "ttyS*").Select(f => int.Parse(Path.GetFileName(f).Substring(4)))
                 .OrderBy(n => n).Select(n => "COM" + (n + 1)).ToArray();
             string[] ports = gf::gFunction.EnumSerialPort.ListSerialPorts();
-            Assert.Equal(expected.Length == 0 ? null : expected, ports);
+            Assert.Equal(expected.Length == 0 ? new[] { "COM1" } : expected, ports);
+
+            // Only the printer port LPT1: is there: the list falls back to COM1.
+            Environment.SetEnvironmentVariable("WINSPOOL_DEV", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "no-tty")).FullName);
+            try
+            {
+                Assert.Equal(new[] { "COM1" }, gf::gFunction.EnumSerialPort.ListSerialPorts());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("WINSPOOL_DEV", null);
+            }
         }
     }
 }

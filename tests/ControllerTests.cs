@@ -58,6 +58,12 @@ namespace Tests
                 Assert.Equal("0533", Answer(reply));
                 s.csjDisConnectSocket();
                 Assert.False(c.Seen("00"));
+
+                // The two-argument connect asks terminal 0 for its version.
+                var first = new ToSocket();
+                Assert.True(first.csjConnectSocket("127.0.0.1", 15002));
+                Assert.Equal("0102", first.xInnerVersion);
+                first.csjDisConnectSocket();
             }
             Assert.False(new ToSocket().csjConnectSocket("127.0.0.1", 15002, Terminal, "", ""));
         }
@@ -79,6 +85,19 @@ namespace Tests
                 var other = new ToSocket();
                 Assert.False(other.csjConnectSocket("127.0.0.1", 15003, Terminal, "door", "wrong"));
                 other.csjDisConnectSocket();
+            }
+        }
+
+        [Fact]
+        public void Disconnect_logs_out_of_a_controller_whose_version_has_a_letter()
+        {
+            using (var c = new ControllerStandIn(15008, "2A03"))
+            {
+                var s = new ToSocket();
+                Assert.True(s.csjConnectSocket("127.0.0.1", 15008, Terminal, "admin", "123456"));
+                Assert.True(c.Seen("FF"));
+                s.csjDisConnectSocket();
+                Assert.True(ControllerStandIn.Until(() => c.Seen("00")));
             }
         }
 
@@ -132,7 +151,11 @@ namespace Tests
             {
                 c.LinkSerialPort(7, 15007);
                 var com = new gf::MyTrans2013.ToCom();
-                Assert.True(com.ComOpen(7, 9600, 3000));
+                // The port keeps its reader when a read times out with nothing to read, and after a reply.
+                Assert.True(com.ComOpen(7, 9600, 200));
+                System.Threading.Thread.Sleep(500);
+                Assert.Equal("0533", Answer(com.SendMsgNoClose(Command(), 3)));
+                System.Threading.Thread.Sleep(500);
                 Assert.Equal("0533", Answer(com.SendMsgNoClose(Command(), 3)));
                 Assert.True(com.ComOpen(7, 9600, 3000));
                 Assert.Equal("0533", Answer(com.SendMsg(Command(), 3)));

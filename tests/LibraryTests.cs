@@ -76,20 +76,20 @@ namespace Tests
             string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "out.csv");
             DataTable dt = new DataTable();
             dt.Columns.Add("Card"); dt.Columns.Add("Name");
-            dt.Rows.Add("0001", "Li"); dt.Rows.Add("0002", "Wang");
+            dt.Rows.Add("0001", "Li"); dt.Rows.Add("0002", "Wang, \"Jr\"");
             var csv = new gf::MyTrans2013.ToCSV();
             Assert.True(csv.WriteCSV(file, false, dt, new[] { "卡号", "姓名" }));
-            Assert.Equal(new[] { "卡号,姓名", "0001,Li", "0002,Wang" }, File.ReadAllLines(file));
+            Assert.Equal(new[] { "卡号,姓名", "0001,Li", "0002,\"Wang, \"\"Jr\"\"\"" }, File.ReadAllLines(file));
 
             using (DataGridView grid = new DataGridView())
             {
                 grid.AllowUserToAddRows = false;
                 grid.Columns.Add("a", "A"); grid.Columns.Add("b", "B"); grid.Columns.Add("c", "C");
                 grid.Columns[1].Visible = false;
-                grid.Rows.Add("1", "2", "3");
+                grid.Rows.Add("1,5", "2", "3");
                 Assert.True(csv.WriteCSV(file, true, grid));
             }
-            Assert.Equal(new[] { "卡号,姓名", "0001,Li", "0002,Wang", "A,C", "1,3" }, File.ReadAllLines(file));
+            Assert.Equal(new[] { "卡号,姓名", "0001,Li", "0002,\"Wang, \"\"Jr\"\"\"", "A,C", "\"1,5\",3" }, File.ReadAllLines(file));
             Assert.False(csv.WriteCSV(Path.Combine(file, "no", "such.csv"), false, dt, new[] { "x" }));
         }
     }

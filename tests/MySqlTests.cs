@@ -43,14 +43,14 @@ namespace Tests
         {
             Assert.Equal(1, ado.ExecSQL("Insert into sHoliday(ID) Values(1)"));
             Assert.Equal(3, ado.ExecSQL(new[] { "Insert into sHoliday(ID) Values(2)", null, "Update sHoliday Set EndDate = '2024-01-02'" }));
-            Assert.Equal(0, ado.ExecSQL(new[] { "Insert into sHoliday(ID) Values(3)", "Insert into nowhere Values(1)" }));
+            Assert.ThrowsAny<Exception>(() => ado.ExecSQL(new[] { "Insert into sHoliday(ID) Values(3)", "Insert into nowhere Values(1)" }));
             Assert.Equal(2, ado.UpdateRecordset("Update sHoliday Set StartDate = '2024-01-01'"));
             Assert.ThrowsAny<Exception>(() => ado.ExecSQL("Insert into nowhere Values(1)"));
 
             var rows = ado.GetDataSet("Select * from sHoliday Order by ID").Tables[0].Rows;
             Assert.Equal(2, rows.Count);
             Assert.Equal(new DateTime(2024, 1, 2), rows[1]["EndDate"]);
-            Assert.Null(ado.GetDataSet("Select * from nowhere"));
+            Assert.ThrowsAny<Exception>(() => ado.GetDataSet("Select * from nowhere"));
         }
 
         [Fact]

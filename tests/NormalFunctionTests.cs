@@ -68,6 +68,7 @@ namespace Tests
             }
             Assert.True(nf.haveOneColumn("sSystemParameter", "id"));
             Assert.False(nf.haveOneColumn("sSystemParameter", "Name"));
+            Assert.True(nf.haveOneColumn("sHoliday", "startdate"));
         }
 
         [Fact]

@@ -35,6 +35,7 @@ namespace Tests
             {
                 Assert.False(dal.IsCanConnected());
                 Assert.False(new ADODAL.ADOFactory().IsCanConnected());
+                Assert.StartsWith("Err:", dal.ExecuteSqlTran("Delete from sHoliday"));
             }
             finally
             {
@@ -43,11 +44,26 @@ namespace Tests
         }
 
         [Fact]
+        public void An_unreachable_second_server_comes_back_as_Err_text()
+        {
+            string old = Db.SetEntry("SQLConnStringHW", "server=127.0.0.1,1;database=door;uid=sa;pwd=");
+            try
+            {
+                Assert.StartsWith("Err:", dal.ExecuteSQLTranHW(new Hashtable { { 1, "Delete from sHoliday" } }));
+                Assert.StartsWith("Err:", dal.ExecuteSqlTranHW("Delete from sHoliday"));
+            }
+            finally
+            {
+                Db.SetEntry("SQLConnStringHW", old);
+            }
+        }
+
+        [Fact]
         public void ExecSQL_sums_a_batch_and_rolls_it_all_back_on_a_failure()
         {
             Assert.Equal(1, dal.ExecSQL("Insert into sHoliday(ID) Values(1)"));
             Assert.Equal(3, dal.ExecSQL(new[] { "Insert into sHoliday(ID) Values(2)", "", "Update sHoliday Set EndDate = '2024-01-02'" }));
-            Assert.Equal(0, dal.ExecSQL(new[] { "Insert into sHoliday(ID) Values(3)", "Insert into nowhere Values(1)" }));
+            Assert.Throws<SqlException>(() => dal.ExecSQL(new[] { "Insert into sHoliday(ID) Values(3)", "Insert into nowhere Values(1)" }));
             Assert.Equal(2, Count());
             Assert.Equal(2, dal.UpdateRecordset("Update sHoliday Set StartDate = '2024-01-01'"));
             Assert.Throws<SqlException>(() => dal.ExecSQL("Update nowhere Set x = 1"));
@@ -147,7 +163,7 @@ namespace Tests
             Assert.Equal(2, ado.ExecSQL(new[] { "Insert into sHoliday(ID) Values(2)", "Update sHoliday Set EndDate = '2024-01-01' Where ID = 1" }));
             Assert.Equal(2, ado.UpdateRecordset("Update sHoliday Set StartDate = '2024-01-01'"));
             Assert.Equal(2, ado.GetDataSet("Select * from sHoliday").Tables[0].Rows.Count);
-            Assert.Null(ado.GetDataSet("Select * from nowhere"));
+            Assert.Throws<SqlException>(() => ado.GetDataSet("Select * from nowhere"));
         }
     }
 }

@@ -96,6 +96,34 @@ namespace Tests
         }
 
         [Fact]
+        public void Short_device_numbers_are_padded_as_the_decoder_pads_them()
+        {
+            foreach (var enc in Encoders())
+            {
+                byte[] frame = enc(1234, 0x24, 1, null);
+                Assert.StartsWith("B70104D205", Hex(frame));
+                byte[] data;
+                Assert.Equal("2400000001", Decode(frame, 1234, out data, 0));
+                Assert.Equal("2400000001", Decode(frame, 1234, out data, 1));
+            }
+        }
+
+        [Fact]
+        public void Long_reply_checks_the_low_16_bits_of_its_sum()
+        {
+            // 300 data bytes of FF: the length byte holds 300 - 256 and the sum is 76650 = 0x12B6A.
+            byte[] reply = new byte[308];
+            new byte[] { 0xB7, 0x01, 0x30, 0x39, 0x2C }.CopyTo(reply, 0);
+            for (int i = 5; i < 305; i++) reply[i] = 0xFF;
+            new byte[] { 0x2B, 0x6A, 0xB7 }.CopyTo(reply, 305);
+            byte[] data;
+            Assert.Equal(new string('F', 600), Decode(reply, 12345, out data, 0));
+            Assert.Equal(new string('F', 600), Decode(reply, 12345, out data, 1));
+            Assert.StartsWith("B70130392C", new gf::gFunction.Trade().Decoder((byte[])reply.Clone(), ref data));
+            Assert.StartsWith("B70130392C", new gFunction.Trade().Decoder((byte[])reply.Clone(), ref data));
+        }
+
+        [Fact]
         public void Decoder_names_each_fault()
         {
             byte[] good = new gFunction.Trade().Encoder(12345, 0x24, 7, null);

@@ -1,6 +1,6 @@
 /* Stand-in for the card reader's mwrf32.dll, with one card on the reader. The reader is on port 0
  * (COM1), or on the port MWRF32_PORT names; the card's serial is MWRF32_SNR (decimal), 305419896
- * when unset. Only the functions the libraries call are here.
+ * when unset, and with MWRF32_NOCARD set no card is on the reader. Only the functions the libraries call are here.
  * Build: gcc -shared -fPIC -o mwrf32.dll mwrf32.c */
 #include <stdlib.h>
 
@@ -32,7 +32,7 @@ int rf_authentication(int icdev, int mode, int secnr) { (void)mode; (void)secnr;
 int rf_card(int icdev, int mode, int *snr)
 {
     (void)mode;
-    if (!ok_handle(icdev))
+    if (!ok_handle(icdev) || getenv("MWRF32_NOCARD"))
         return -1;
     *snr = env_int("MWRF32_SNR", 305419896);
     return 0;

@@ -1,5 +1,6 @@
-/* Stand-in for winspool's EnumPorts (level 1), listing the machine's serial devices /dev/ttySn in
- * order as COMn+1: (/dev/ttyS0 is COM1:). The first call (no buffer) tells the size needed;
+/* Stand-in for winspool's EnumPorts (level 1), listing a printer port LPT1: and then the machine's
+ * serial devices /dev/ttySn in order as COMn+1: (/dev/ttyS0 is COM1:); WINSPOOL_DEV names another
+ * folder to look in for ttySn. The first call (no buffer) tells the size needed;
  * the second fills an array of PORT_INFO_1 (one string pointer each) with the strings after it.
  * Build: gcc -shared -fPIC -o winspool.drv winspool.c */
 #include <dirent.h>
@@ -15,7 +16,8 @@ typedef struct { char *pName; } PORT_INFO_1;
 static int serial_ports(char present[MAX_PORTS])
 {
     int count = 0;
-    DIR *dev = opendir("/dev");
+    const char *folder = getenv("WINSPOOL_DEV");
+    DIR *dev = opendir(folder && *folder ? folder : "/dev");
     struct dirent *e;
     memset(present, 0, MAX_PORTS);
     while (dev && (e = readdir(dev)) != NULL) {
@@ -37,8 +39,8 @@ int EnumPorts(const char *server, int level, unsigned char *buf, int cbBuf, int 
 {
     (void)server;
     char present[MAX_PORTS];
-    int count = level == 1 ? serial_ports(present) : 0;
-    int needed = count * (int)sizeof(PORT_INFO_1);
+    int count = level == 1 ? serial_ports(present) + 1 : 0;
+    int needed = count * (int)sizeof(PORT_INFO_1) + (count ? (int)sizeof("LPT1:") : 0);
     for (int n = 0; n < MAX_PORTS; n++)
         if (present[n])
             needed += snprintf(NULL, 0, "COM%d:", n + 1) + 1;
@@ -48,7 +50,9 @@ int EnumPorts(const char *server, int level, unsigned char *buf, int cbBuf, int 
         return 0;
     PORT_INFO_1 *ports = (PORT_INFO_1 *)buf;
     char *text = (char *)(ports + count);
-    for (int n = 0, i = 0; n < MAX_PORTS; n++) {
+    ports[0].pName = strcpy(text, "LPT1:");
+    text += sizeof("LPT1:");
+    for (int n = 0, i = 1; n < MAX_PORTS; n++) {
         if (!present[n])
             continue;
         ports[i++].pName = text;

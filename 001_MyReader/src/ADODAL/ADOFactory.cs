@@ -65,7 +65,7 @@ namespace ADODAL
             }
             catch (System.Exception)
             {
-                return null;
+                throw;
             }
 
             DataSet ds = new DataSet();

@@ -70,9 +70,12 @@ namespace MyReader
         
 
         public int IcDevCpu = -1;
+        private Int32 _Port, _Baud;
 
         public csRD800(Int32 Port, Int32 Baud)
         {
+            _Port = Port;
+            _Baud = Baud;
             IcDevCpu = dc_init(Port, Baud);           
             if (IcDevCpu > 0)
                 dc_beep(IcDevCpu, 10);
@@ -151,7 +154,7 @@ namespace MyReader
         public void dc_reStart()
         {
             int st = dc_exit(IcDevCpu);
-            IcDevCpu = dc_init(100, 115200);
+            IcDevCpu = dc_init(_Port, _Baud);
             Int32 snr = new Int32();
             st = dc_card(0, ref snr);
         }

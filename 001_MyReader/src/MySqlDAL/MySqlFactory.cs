@@ -57,14 +57,7 @@ namespace MySqlDAL
 
         public int ExecSQL(string[] tSQLs)
         {
-            try
-            {
-                return RunInTransaction(tSQLs);
-            }
-            catch (Exception)
-            {
-                return 0;
-            }
+            return RunInTransaction(tSQLs);
         }
 
         /// <summary>

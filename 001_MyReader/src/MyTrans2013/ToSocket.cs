@@ -43,7 +43,7 @@ namespace MyTrans2013
                 try
                 {
                     int iSendTrans = xSocket.SendTo(xDataBuff, 0, xDataBuff.Length, SocketFlags.None, tempRemoteEP);
-                    if (csjTerminalNum.ToString().Substring(1, 1) != "7")
+                    if (csjTerminalNum.ToString().PadRight(2, '0').Substring(1, 1) != "7")
                         System.Threading.Thread.Sleep(125);
                     DateTime dt1 = DateTime.Now;
                     byte[] csjRecvBuff = new byte[2048];
@@ -121,6 +121,7 @@ namespace MyTrans2013
                 }
                 catch (Exception)
                 {
+                    xRetBuff = null;
                 }
                 return;
             }
@@ -170,8 +171,8 @@ namespace MyTrans2013
             byte[] xArray = System.Text.Encoding.Default.GetBytes(UserName);
             byte[] yArray = System.Text.Encoding.Default.GetBytes(UserPwd);
             byte[] datastr = new byte[32];
-            Array.Copy(xArray, 0, datastr, 0, xArray.Length);
-            Array.Copy(yArray, 0, datastr, 16, yArray.Length);
+            Array.Copy(xArray, 0, datastr, 0, Math.Min(xArray.Length, 16));
+            Array.Copy(yArray, 0, datastr, 16, Math.Min(yArray.Length, 16));
             gFunction.Trade xTrade = new gFunction.Trade();
             byte[] CmdBuf = xTrade.Encoder(xTerminalNum, (byte)0xff, 0, datastr, xInnerVersion); ;
             //发送命令
@@ -252,10 +253,16 @@ namespace MyTrans2013
                     if (xSocket.Poll(1000000, SelectMode.SelectWrite) && xSocket.Connected)
                         xSocket.Blocking = true;
                     else
+                    {
+                        xSocket.Close();
                         return false;
+                    }
                 }
                 else
+                {
+                    xSocket.Close();
                     return false;
+                }
             }
             xInnerVersion = getInnerVersion(_TerminalNum);
             if (xInnerVersion.PadRight(16, '0').Substring(1, 1).CompareTo("5") >= 0)
@@ -299,10 +306,16 @@ namespace MyTrans2013
                     if (xSocket.Poll(1000000, SelectMode.SelectWrite) && xSocket.Connected)
                         xSocket.Blocking = true;
                     else
+                    {
+                        xSocket.Close();
                         return false;
+                    }
                 }
                 else
+                {
+                    xSocket.Close();
                     return false;
+                }
             }
             xInnerVersion = getInnerVersion(_TerminalNum);
             if (xInnerVersion.PadRight(16, '0').Substring(1, 1).CompareTo("5") >= 0)
@@ -341,7 +354,7 @@ namespace MyTrans2013
         {
             try
             {
-                if (Convert.ToInt32(xInnerVersion.PadRight(16, '0').Substring(1, 1)) >= 5)
+                if (xInnerVersion.PadRight(16, '0').Substring(1, 1).CompareTo("5") >= 0)
                     DeviceLogOut(_TerminalNum);
                 xSocket.Shutdown(SocketShutdown.Both);
                 xSocket.Close();

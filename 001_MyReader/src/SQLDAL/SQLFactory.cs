@@ -89,7 +89,7 @@ namespace SQLDAL
 					}
 				}
 			}catch(Exception){
-				return 0;
+				throw;
 			}
 		}
 

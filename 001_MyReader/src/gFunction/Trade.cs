@@ -21,11 +21,11 @@ using System.Data;
             // below.
             if (xInnerVersion.Length == 0) xInnerVersion = "0"; 
 
-            // The destination address is the first five decimal digits of DeviceNum. DeviceNum
-            // needs at least five digits, or Substring throws. Example: 123456 gives 12345 =
+            // The destination address is the first five decimal digits of DeviceNum, padded to
+            // five as the Decoder does (1234 gives 1234). Example: 123456 gives 12345 =
             // 0x3039, sent as 0x30 0x39. dn must stay below 65536, because Convert.ToByte throws
             // above 255.
-            int dn = System.Convert.ToInt32(DeviceNum.ToString().Substring(0, 5));
+            int dn = System.Convert.ToInt32(DeviceNum.ToString().PadLeft(5, '0').Substring(0, 5));
             int Size = 0;
             byte[] Result = new byte[1024];
             Result[Size++] = (byte)0xB7;            //首标记
@@ -245,7 +245,7 @@ using System.Data;
                     break;
                 case 0x15:
                     // Snr is concatenated into the SQL text as the row ID. With no matching row
-                    // nothing is written to the data field.
+                    // the data field that the length byte counts is sent as zeros.
                     TempDS = dal.GetDataSet("Select * from sTimeArea Where ID = " + Snr);
                     if (TempDS.Tables[0].Rows.Count > 0)
                     {
@@ -287,6 +287,8 @@ using System.Data;
                             }
                         }
                     }
+                    else
+                        Size += 32;
                     TempDS.Dispose();
                     break;
                 case 0x95:
@@ -312,6 +314,8 @@ using System.Data;
                         }
 
                     }
+                    else
+                        Size += 129;
                     TempDS.Dispose();
                     break;
                 case 0x19:
@@ -324,22 +328,25 @@ using System.Data;
                         Result[Size++] = String2Byte(System.Convert.ToDateTime(dr["EndDate"]).Month);           //节假日结束月
                         Result[Size++] = String2Byte(System.Convert.ToDateTime(dr["EndDate"]).Day);             //节假日结束日
                     }
+                    else
+                        Size += 4;
                     TempDS.Dispose();
                     break;
                 case 0x1C:
                     // Only the last two digits of the year are sent.
-                    Result[Size++] = String2Byte(System.DateTime.Now.Year % 100);           //年
-                    Result[Size++] = String2Byte(System.DateTime.Now.Month);                //月
-                    Result[Size++] = String2Byte(System.DateTime.Now.Day);                  //日
+                    System.DateTime now = System.DateTime.Now;  // one reading, so the fields agree
+                    Result[Size++] = String2Byte(now.Year % 100);           //年
+                    Result[Size++] = String2Byte(now.Month);                //月
+                    Result[Size++] = String2Byte(now.Day);                  //日
                     // DayOfWeek numbers Sunday as 0. The controller gets Monday=1 through
                     // Saturday=6 and Sunday=7.
-                    if (System.DateTime.Now.DayOfWeek == System.DayOfWeek.Sunday) //周
+                    if (now.DayOfWeek == System.DayOfWeek.Sunday) //周
                         Result[Size++] = (byte)7;
                     else
-                        Result[Size++] = System.Convert.ToByte (System.DateTime.Now.DayOfWeek);
-                    Result[Size++] = String2Byte(System.DateTime.Now.Hour);                 //时
-                    Result[Size++] = String2Byte(System.DateTime.Now.Minute);                 //分
-                    Result[Size++] = String2Byte(System.DateTime.Now.Second);                 //秒
+                        Result[Size++] = System.Convert.ToByte (now.DayOfWeek);
+                    Result[Size++] = String2Byte(now.Hour);                 //时
+                    Result[Size++] = String2Byte(now.Minute);                 //分
+                    Result[Size++] = String2Byte(now.Second);                 //秒
                     break;
                 case 0x1F:
                     TempDS = dal.GetDataSet("Select * from mDoorOftenStatus Where ID = " + Snr);
@@ -355,6 +362,8 @@ using System.Data;
                         Result[Size++] = String2Byte((System.Convert.ToInt32(dr["OftenTime"]) % 10000) % 100);   //日
                         Result[Size++] = System.Convert.ToByte (dr["WeekHoliday"]);   //常开时周六日标志
                     }
+                    else
+                        Size += 6;
                     TempDS.Dispose();
                     break;
                 case 0x22:
@@ -529,7 +538,7 @@ using System.Data;
         {
             string xInnerVersion = "";
 
-            int dn = System.Convert.ToInt32(DeviceNum.ToString().Substring(0, 5));
+            int dn = System.Convert.ToInt32(DeviceNum.ToString().PadLeft(5, '0').Substring(0, 5));
             int Size = 0;
             byte[] Result = new byte[1024];
             Result[Size++] = (byte)0xB7;            //首标记
@@ -752,6 +761,8 @@ using System.Data;
                             }
                         }
                     }
+                    else
+                        Size += 32;
                     TempDS.Dispose();
                     break;
                 case 0x95:
@@ -772,6 +783,8 @@ using System.Data;
                         }
 
                     }
+                    else
+                        Size += 129;
                     TempDS.Dispose();
                     break;
                 case 0x19:
@@ -784,19 +797,22 @@ using System.Data;
                         Result[Size++] = String2Byte(System.Convert.ToDateTime(dr["EndDate"]).Month);           //节假日结束月
                         Result[Size++] = String2Byte(System.Convert.ToDateTime(dr["EndDate"]).Day);             //节假日结束日
                     }
+                    else
+                        Size += 4;
                     TempDS.Dispose();
                     break;
                 case 0x1C:
-                    Result[Size++] = String2Byte(System.DateTime.Now.Year % 100);           //年
-                    Result[Size++] = String2Byte(System.DateTime.Now.Month);                //月
-                    Result[Size++] = String2Byte(System.DateTime.Now.Day);                  //日
-                    if (System.DateTime.Now.DayOfWeek == System.DayOfWeek.Sunday) //周
+                    System.DateTime now = System.DateTime.Now;  // one reading, so the fields agree
+                    Result[Size++] = String2Byte(now.Year % 100);           //年
+                    Result[Size++] = String2Byte(now.Month);                //月
+                    Result[Size++] = String2Byte(now.Day);                  //日
+                    if (now.DayOfWeek == System.DayOfWeek.Sunday) //周
                         Result[Size++] = (byte)7;
                     else
-                        Result[Size++] = System.Convert.ToByte(System.DateTime.Now.DayOfWeek);
-                    Result[Size++] = String2Byte(System.DateTime.Now.Hour);                 //时
-                    Result[Size++] = String2Byte(System.DateTime.Now.Minute);                 //分
-                    Result[Size++] = String2Byte(System.DateTime.Now.Second);                 //秒
+                        Result[Size++] = System.Convert.ToByte(now.DayOfWeek);
+                    Result[Size++] = String2Byte(now.Hour);                 //时
+                    Result[Size++] = String2Byte(now.Minute);                 //分
+                    Result[Size++] = String2Byte(now.Second);                 //秒
                     break;
                 case 0x1F:
                     // Caller-supplied data takes precedence. It should be the 6 bytes that length
@@ -818,6 +834,8 @@ using System.Data;
                             Result[Size++] = String2Byte((System.Convert.ToInt32(dr["OftenTime"]) % 10000) % 100);   //日
                             Result[Size++] = System.Convert.ToByte(dr["WeekHoliday"]);   //常开时周六日标志
                         }
+                        else
+                            Size += 6;
                         TempDS.Dispose();
                     }
                     break;
@@ -963,8 +981,8 @@ using System.Data;
         }
 
         /// <summary>
-        /// Sums Buffer[StartP] through Buffer[EndP], both ends included. Example: bytes 01 30 39 02
-        /// 29 05 sum to 0x9A.
+        /// Sums Buffer[StartP] through Buffer[EndP], both ends included, and keeps the low 16 bits,
+        /// the width of a frame's checksum field. Example: bytes 01 30 39 02 29 05 sum to 0x9A.
         /// </summary>
         public int CheckSum(byte[] Buffer,int StartP,int EndP)      //计算校验码
         {
@@ -972,7 +990,7 @@ using System.Data;
             int CheckNum = 0;
             for ( int i=StartP;i<=EndP;i++)
                     CheckNum += System.Convert.ToInt32(Buffer[i]);
-            return CheckNum;
+            return CheckNum % 0x10000;
         }
 
         /// <summary>
@@ -1014,12 +1032,12 @@ using System.Data;
                 // Checked only after unescaping, because only the outer markers may be raw B7.
                 if (Buffer[BufferSize - 1] != 0xB7) return "Err:结束符错误！";              //检查尾标记
 
-                // The address check compares text prefixes. The reply address must be a decimal
-                // prefix of the first five digits of DeviceNum.
+                // The reply address must equal the first five digits of DeviceNum, padded as in
+                // Encoder.
                 int DeviceNumInPackage = (Buffer[2] << 8) + Buffer[3];              //计算包内的终端地址
 
                 //检查是否是请求终端应答
-                if (!System.Convert.ToInt32(DeviceNum.ToString().PadLeft(5, '0').Substring(0, 5)).ToString().StartsWith(System.Convert.ToString(DeviceNumInPackage))) return "Err:非请求终端的应答包！";     
+                if (System.Convert.ToInt32(DeviceNum.ToString().PadLeft(5, '0').Substring(0, 5)) != DeviceNumInPackage) return "Err:非请求终端的应答包！";     
                 //检查校验和
                 int CheckValue = ((Buffer[BufferSize - 3] << 8) + Buffer[BufferSize - 2]);
                 // The checksum covers the source address up to the byte before the two checksum

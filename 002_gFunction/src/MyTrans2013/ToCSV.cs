@@ -9,18 +9,27 @@ namespace MyTrans2013
 {
     public class ToCSV
     {
+        /// <summary>
+        /// A CSV field: quoted, with its quotes doubled, when it holds a comma, a quote or a line break.
+        /// </summary>
+        private static String Field(String value)
+        {
+            return value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? value : "\"" + value.Replace("\"", "\"\"") + "\"";
+        }
+
         public bool WriteCSV(String xFileName, bool xAppend, DataTable dtTable, String[] xColumnsName)
         {
+            System.IO.StreamWriter reader = null;
             try
             {
-                System.IO.StreamWriter reader = new System.IO.StreamWriter(xFileName, xAppend, Encoding.Default);
-                reader.WriteLine(String.Join(",", xColumnsName));
+                reader = new System.IO.StreamWriter(xFileName, xAppend, Encoding.Default);
+                reader.WriteLine(String.Join(",", xColumnsName.Select(Field)));
 
                 String[] strArray = new String[xColumnsName.Length];
                 foreach (DataRow r in dtTable.Rows)
                 {
                     for (int i = 0; i < strArray.Length; i++)
-                        strArray[i] = r.ItemArray.GetValue(i).ToString();
+                        strArray[i] = Field(r.ItemArray.GetValue(i).ToString());
                     reader.WriteLine(String.Join(",", strArray));
                 }
 
@@ -30,19 +39,21 @@ namespace MyTrans2013
             }
             catch
             {
+                if (reader != null) reader.Close();
                 return false;
             }
         }
         public bool WriteCSV(String xFileName, bool xAppend,DataGridView dgData)
         {
+            System.IO.StreamWriter reader = null;
             try
             {
-                System.IO.StreamWriter reader = new System.IO.StreamWriter(xFileName, xAppend, Encoding.Default);
+                reader = new System.IO.StreamWriter(xFileName, xAppend, Encoding.Default);
                 //写入标题
                 String output = "";
                 for (int i = 0; i < dgData.ColumnCount; i++)
                 {
-                    if (dgData.Columns[i].Visible == true) output = output + dgData.Columns[i].HeaderText + ",";
+                    if (dgData.Columns[i].Visible == true) output = output + Field(dgData.Columns[i].HeaderText) + ",";
                 }
                 if (output.Length > 0)
                 {
@@ -54,7 +65,7 @@ namespace MyTrans2013
                     output = "";
                     for (int j = 0; j < dgData.Rows[i].Cells.Count; j++)
                     {
-                        if (dgData.Rows[i].Cells[j].Visible==true ) output = output + Convert.ToString(dgData.Rows[i].Cells[j].Value) + ",";
+                        if (dgData.Rows[i].Cells[j].Visible==true ) output = output + Field(Convert.ToString(dgData.Rows[i].Cells[j].Value)) + ",";
                     }
                     if (output.Length > 0)
                     {
@@ -68,6 +79,7 @@ namespace MyTrans2013
             }
             catch( Exception)
             {
+                if (reader != null) reader.Close();
                 return false;
             }
         }

@@ -39,6 +39,7 @@ namespace MyTrans2013
 
                 this._keepReading = true;
                 _readThread = new Thread(new ThreadStart(ReadPort));
+                _readThread.IsBackground = true;
                 _readThread.Start();
 
                 return true;
@@ -53,6 +54,7 @@ namespace MyTrans2013
         {
             try
             {
+                this._keepReading = false;
                 MySerialPort.Close();
             }
             catch
@@ -78,17 +80,21 @@ namespace MyTrans2013
         {
             try
             {
-                while (_keepReading)
+                // A reader started by a later ComOpen takes over from this one.
+                while (_keepReading && _readThread == Thread.CurrentThread)
                 {
                     if (MySerialPort.IsOpen)
                     {
                         byte[] readBuffer = new byte[this.MySerialPort.ReadBufferSize + 1];
-                        int count = MySerialPort.Read(readBuffer, 0, MySerialPort.ReadBufferSize);
+                        int count;
+                        try { count = MySerialPort.Read(readBuffer, 0, MySerialPort.ReadBufferSize); }
+                        catch (TimeoutException) { continue; }
                         String SerialIn = System.Text.Encoding.ASCII.GetString(readBuffer, 0, count);
                         if (count > 0)
                         {
-                            for (int j = 0; j < count && this.ReceiveBufLen < this.ReceiveBuf.Length; j++)
-                                this.ReceiveBuf[this.ReceiveBufLen++] = readBuffer[j];
+                            lock (this.ReceiveBuf)
+                                for (int j = 0; j < count && this.ReceiveBufLen < this.ReceiveBuf.Length; j++)
+                                    this.ReceiveBuf[this.ReceiveBufLen++] = readBuffer[j];
                         }
                     }
                     else
@@ -110,7 +116,7 @@ namespace MyTrans2013
         public byte[] SendMsg(byte[] xSendBuff, int WaitSecond)
         {
             this.ReceiveBuf.Initialize();
-            this.ReceiveBufLen = 0;
+            lock (this.ReceiveBuf) this.ReceiveBufLen = 0;
 
             byte[] TempBuff = null;
 
@@ -119,6 +125,7 @@ namespace MyTrans2013
             DateTime t1 = DateTime.Now;
             while (DateTime.Now.Subtract(t1).TotalSeconds < WaitSecond)
             {
+                lock (this.ReceiveBuf)
                 if (this.ReceiveBufLen > 7 && this.ReceiveBuf[ReceiveBufLen - 1] == 0xb7)
                 {
                     this._keepReading = false;
@@ -128,6 +135,7 @@ namespace MyTrans2013
                     break;
                 }
             }
+            this._keepReading = false;
             MySerialPort.Close();
 
             return TempBuff;
@@ -136,7 +144,7 @@ namespace MyTrans2013
         public byte[] SendMsgNoClose(byte[] xSendBuff, int WaitSecond)
         {
             this.ReceiveBuf.Initialize();
-            this.ReceiveBufLen = 0;
+            lock (this.ReceiveBuf) this.ReceiveBufLen = 0;
 
             byte[] TempBuff = null;
 
@@ -145,9 +153,9 @@ namespace MyTrans2013
             DateTime t1 = DateTime.Now;
             while (DateTime.Now.Subtract(t1).TotalSeconds < WaitSecond)
             {
+                lock (this.ReceiveBuf)
                 if (this.ReceiveBufLen > 7 && this.ReceiveBuf[ReceiveBufLen - 1] == 0xb7)
                 {
-                    this._keepReading = false;
                     TempBuff = new Byte[this.ReceiveBufLen];
                     for (int j = 0; j < this.ReceiveBufLen; j++)
                         TempBuff[j] = this.ReceiveBuf[j];

@@ -35,7 +35,7 @@ namespace MyTrans2013
                 {
                     xSocket.SendTo(xDataBuff, 0, xDataBuff.Length, SocketFlags.None, tempRemoteEP);
                     //传感器设备需要等待一定的时间
-                    if (csjTerminalNum.ToString().Substring(1, 1) != "7") System.Threading.Thread.Sleep(125);
+                    if (csjTerminalNum.ToString().PadRight(2, '0').Substring(1, 1) != "7") System.Threading.Thread.Sleep(125);
 
                     #region 接收返回数据
                     DateTime t1 = DateTime.Now;
@@ -118,11 +118,13 @@ namespace MyTrans2013
                     }
                     else
                     {
+                        this.xSocket.Close();
                         return false;
                     }
                 }
                 else
                 {
+                    this.xSocket.Close();
                     return false;
                 }
             }

@@ -54,11 +54,12 @@ namespace SQLDAL
 
             using (SqlConnection conn = new SqlConnection(connectionString1))
             {
-                conn.Open();
-                SqlTransaction trans = conn.BeginTransaction();
+                SqlTransaction trans = null;
                 int count = 0;
                 try
                 {
+                    conn.Open();
+                    trans = conn.BeginTransaction();
                     #region '--主导出程序--
                     // Only codes 1, 3 and 4 run. Any other numeric key is skipped, and a
                     // non-numeric key makes int.Parse throw, which rolls the transaction back.
@@ -94,7 +95,7 @@ namespace SQLDAL
                 }
                 catch (Exception e)
                 {
-                    trans.Rollback();
+                    if (trans != null) trans.Rollback();
                     conn.Close();
                     return "Err:执行SQL出现错误，信息：" + e.Message;
                 }
@@ -141,10 +142,10 @@ namespace SQLDAL
             string result = "";
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
-                conn.Open();
-                SqlTransaction trans = conn.BeginTransaction();
                 try
                 {
+                    conn.Open();
+                    SqlTransaction trans = conn.BeginTransaction();
                     int rows = SQLHelper.ExecuteNonQuery(trans, CommandType.Text, sqlStr);
 
                     trans.Commit();
@@ -173,10 +174,10 @@ namespace SQLDAL
             string result = "";
             using (SqlConnection conn = new SqlConnection(connectionString1))
             {
-                conn.Open();
-                SqlTransaction trans = conn.BeginTransaction();
                 try
                 {
+                    conn.Open();
+                    SqlTransaction trans = conn.BeginTransaction();
                     int rows = SQLHelper.ExecuteNonQuery(trans, CommandType.Text, sqlStr);
 
                     trans.Commit();
@@ -211,6 +212,7 @@ namespace SQLDAL
             }
             catch (System.Data.SqlClient.SqlException e)
             {
+                connection.Close();
                 throw new Exception(e.Message);
             }
         }

@@ -63,16 +63,10 @@ namespace gFunction
                         j++;
                     }
                 }
-                Marshal.FreeHGlobal(pPorts);
                 #endregion
 
-                if (j == 0)
-                {
-                    j = 1;
-                }
-
                 #region 全部串口信息
-                String[] strPortName = new String[j];
+                String[] strPortName = new String[Math.Max(j, 1)];
                 if (j > 0)
                 {
                     for (i = 0; i < j; i++)
@@ -95,6 +89,10 @@ namespace gFunction
             {
                 MessageBox.Show("请开启Print Spooler服务！具体错误表现为：\r\n" + Ex.Message, "系统故障！", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return strSelfPort;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(pPorts);
             }
         }
     }

@@ -187,9 +187,9 @@ namespace gFunction
 		{
 			bool rVal = false;
 
-			string strSQL = "Select * from sSystemParameter Where 1<>1";
+			string strSQL = "Select * from " + xTableName + " Where 1<>1";
 			
-			// The probe reads sSystemParameter, and the column match ignores case.
+			// The probe reads xTableName's columns, and the column match ignores case.
 			using(DataSet ds = dal.GetDataSet(strSQL))
 			{
 				foreach(System.Data.DataColumn tCol in ds.Tables[0].Columns)

@@ -53,10 +53,10 @@ namespace gFunction
             if (iDev > 0)
             {
                 rf_authentication(iDev, 0, 0);
-                rf_card(iDev, 0, ref Snr);
+                Int32 st = rf_card(iDev, 0, ref Snr);
                 rf_reset(iDev, 10);
                 rf_exit(iDev);
-                return true;
+                return st == 0;
             }
             else
             {

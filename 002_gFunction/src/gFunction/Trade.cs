@@ -24,8 +24,8 @@ namespace gFunction
             int n;
             string monitorID = "";
             // Takes the first five decimal digits of DeviceNum; for example, 1234567 gives 12345.
-            // A DeviceNum with fewer than five digits makes Substring throw.
-            int deviceAddr = Convert.ToInt32(DeviceNum.ToString().Substring(0, 5));//使用前5位作为设备地址01-99999
+            // A DeviceNum with fewer than five digits is padded as the Decoder does: 1234 gives 1234.
+            int deviceAddr = Convert.ToInt32(DeviceNum.ToString().PadLeft(5, '0').Substring(0, 5));//使用前5位作为设备地址01-99999
 
             int j;
 
@@ -302,6 +302,10 @@ namespace gFunction
                                             buffer[j++] = String2Byte(Convert.ToDateTime(dr1["eTime" + (i + 1)]).Minute);
                                     }
                                 }
+                                else
+                                {
+                                    j += 32;
+                                }
                                 ds.Dispose();
                             break;
                         }
@@ -329,6 +333,10 @@ namespace gFunction
                                         }
                                     }
                                 }
+                                else
+                                {
+                                    j += 129;
+                                }
                                 ds.Dispose();
                             
                             break;
@@ -337,8 +345,8 @@ namespace gFunction
                         {
                             
                                 ds = dal.GetDataSet("Select * from sHoliday Where ID = " + Snr);
-                                // If no row matches, no data bytes are written, yet the length
-                                // byte already counted them.
+                                // If no row matches, the data bytes the length byte counts are
+                                // sent as zeros.
                                 if (ds.Tables[0].Rows.Count > 0)
                                 {
                                     DataRow dr1 = ds.Tables[0].Rows[0];
@@ -347,27 +355,33 @@ namespace gFunction
                                     buffer[j++] = String2Byte(Convert.ToDateTime(dr1["EndDate"]).Month);
                                     buffer[j++] = String2Byte(Convert.ToDateTime(dr1["EndDate"]).Day);
                                 }
+                                else
+                                {
+                                    j += 4;
+                                }
                                 ds.Dispose();
                             break;
                         }
                     case 0x1C: //设定时间
                         {
-                            buffer[j++] = String2Byte(DateTime.Now.Year % 100);
-                            buffer[j++] = String2Byte(DateTime.Now.Month);
-                            buffer[j++] = String2Byte(DateTime.Now.Day);
+                            // One reading of the clock, so the fields agree near a boundary.
+                            DateTime now = DateTime.Now;
+                            buffer[j++] = String2Byte(now.Year % 100);
+                            buffer[j++] = String2Byte(now.Month);
+                            buffer[j++] = String2Byte(now.Day);
                             // Maps DayOfWeek so Monday is 1 and Sunday, which .NET numbers 0, is
                             // sent as 7.
-                            if (DateTime.Now.DayOfWeek == System.DayOfWeek.Sunday)
+                            if (now.DayOfWeek == System.DayOfWeek.Sunday)
                             {
                                 buffer[j++] = 0x07;
                             }
                             else
                             {
-                                buffer[j++] = Convert.ToByte(DateTime.Now.DayOfWeek);
+                                buffer[j++] = Convert.ToByte(now.DayOfWeek);
                             }
-                            buffer[j++] = String2Byte(DateTime.Now.Hour);
-                            buffer[j++] = String2Byte(DateTime.Now.Minute);
-                            buffer[j++] = String2Byte(DateTime.Now.Second);
+                            buffer[j++] = String2Byte(now.Hour);
+                            buffer[j++] = String2Byte(now.Minute);
+                            buffer[j++] = String2Byte(now.Second);
                             break;
                         }
                     case 0x1F:
@@ -385,6 +399,10 @@ namespace gFunction
                                 buffer[j++] = String2Byte((Convert.ToInt32(dr1["OftenTime"]) % 10000) % 100);
                                 buffer[j++] = Convert.ToByte(dr1["WeekHoliday"]);
 
+                            }
+                            else
+                            {
+                                j += 6;
                             }
                             ds.Dispose();
                             break;
@@ -520,8 +538,7 @@ namespace gFunction
 
             #region 计算校验并插入数据包
             // Sums every byte from the control byte through the last data byte, before escaping,
-            // and stores the result big-endian. Only the low 16 bits fit, and a sum above 65535
-            // makes the high-byte conversion throw.
+            // and stores its low 16 bits big-endian.
             int chenkSum = CheckSum(buffer, 1, j - 1);
             buffer[j++] = Convert.ToByte((chenkSum >> 8) % 256);
             buffer[j++] = Convert.ToByte(chenkSum % 256);
@@ -567,7 +584,7 @@ namespace gFunction
         /// <param name="Buffer">Byte数组</param>
         /// <param name="StartP">起止位置</param>
         /// <param name="EndP">结束位置</param>
-        /// <returns>截取数据段的累加和</returns>
+        /// <returns>截取数据段的累加和（低16位，帧中校验字段的宽度）</returns>
         public int CheckSum(byte[] Buffer, int StartP, int EndP)
         {
             int CheckSum = 0;
@@ -576,7 +593,7 @@ namespace gFunction
             {
                 CheckSum += Convert.ToInt32(Buffer[i]);
             }
-            return CheckSum;
+            return CheckSum % 0x10000;
         }
 
         /// <summary>
@@ -641,10 +658,10 @@ namespace gFunction
                     return "Err:结束符错误！";
                 }
             #endregion
-                // Pads to five digits before taking the prefix. The reply address is compared by
-                // prefix, not by equality.
+                // Pads to five digits before taking the prefix, as Encoder does; the reply address
+                // must equal it.
                 int tempDevice = Convert.ToInt32(DeviceNum.ToString().PadLeft(5, '0').Substring(0, 5));//使用前5位作为设备地址01-99999
-                if (!tempDevice.ToString().StartsWith(Convert.ToString((Buffer[2] << 8) + Buffer[3])))
+                if (tempDevice != (Buffer[2] << 8) + Buffer[3])
                 {
                     return "Err:非请求终端的应答包！";
                 }
