@@ -95,7 +95,7 @@ namespace Tests
             {
                 var s = new ToSocket();
                 Assert.True(s.csjConnectSocket("127.0.0.1", 15008, Terminal, "admin", "123456"));
-                Assert.True(c.Seen("FF"));
+                Assert.True(ControllerStandIn.Until(() => c.Seen("FF")));
                 s.csjDisConnectSocket();
                 Assert.True(ControllerStandIn.Until(() => c.Seen("00")));
             }

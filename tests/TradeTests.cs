@@ -54,6 +54,12 @@ namespace Tests
                 byte[] data;
                 Assert.Equal("2401020304", Decode(frame, 12345, out data, 0));
                 Assert.Equal("2401020304", Decode(frame, 12345, out data, 1));
+
+                // A device number under five digits is padded as the decoders pad it.
+                frame = enc(1234, 0x24, 0x01020304, null);
+                Assert.StartsWith("B70104D205", Hex(frame));
+                Assert.Equal("2401020304", Decode(frame, 1234, out data, 0));
+                Assert.Equal("2401020304", Decode(frame, 1234, out data, 1));
             }
         }
 
@@ -92,19 +98,6 @@ namespace Tests
                 byte[] data;
                 Assert.Equal("FFB7BE01", Decode(frame, 12345, out data, 0));
                 Assert.Equal("FFB7BE01", Decode(frame, 12345, out data, 1));
-            }
-        }
-
-        [Fact]
-        public void Short_device_numbers_are_padded_as_the_decoder_pads_them()
-        {
-            foreach (var enc in Encoders())
-            {
-                byte[] frame = enc(1234, 0x24, 1, null);
-                Assert.StartsWith("B70104D205", Hex(frame));
-                byte[] data;
-                Assert.Equal("2400000001", Decode(frame, 1234, out data, 0));
-                Assert.Equal("2400000001", Decode(frame, 1234, out data, 1));
             }
         }
 
