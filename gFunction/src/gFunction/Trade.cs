@@ -22,7 +22,7 @@ namespace gFunction
         public byte[] Encoder(int DeviceNum, byte Txcode, int Snr, byte[] DataBuff)
         {
             int n;
-            string monitorID = "";
+            string xInnerVersion = "";
             // Takes the first five decimal digits of DeviceNum; for example, 1234567 gives 12345.
             // A DeviceNum with fewer than five digits is padded as the Decoder does: 1234 gives 1234.
             int deviceAddr = Convert.ToInt32(DeviceNum.ToString().PadLeft(5, '0').Substring(0, 5));//使用前5位作为设备地址01-99999
@@ -41,7 +41,7 @@ namespace gFunction
             byte[] bc;
 
             #region
-            if (NormalFunction.inTheHW32List(monitorID))
+            if (NormalFunction.inTheHW32List(xInnerVersion))
             {
                 bc = new byte[] { 0x10, 0x11, 0x33, 0x3B, 0xC0, 0xC1, 0xD1, 0x31, 0x32, 0xD0 };
                 for (n = 0; n < bc.Length; n++)
@@ -79,7 +79,7 @@ namespace gFunction
                 case 0x10:
                 case 0x11:
                     {
-                        buffer[j++] = (NormalFunction.inTheHW32List(monitorID)) ? (byte)0x21 : (byte)0x11;
+                        buffer[j++] = (NormalFunction.inTheHW32List(xInnerVersion)) ? (byte)0x21 : (byte)0x11;
                         break;
                     }
                 case 0x15:
@@ -182,7 +182,7 @@ namespace gFunction
                 case 0xc0:
                 case 0xc1:
                     {
-                        buffer[j++] = (NormalFunction.inTheHW32List(monitorID)) ? (byte)4 : (byte)3;
+                        buffer[j++] = (NormalFunction.inTheHW32List(xInnerVersion)) ? (byte)4 : (byte)3;
                         break;
                     }
                 case 0x33:
@@ -192,7 +192,7 @@ namespace gFunction
                     }
                 case 0xD0:
                     {
-                        buffer[j++] = (NormalFunction.inTheHW32List(monitorID)) ? (byte)5 : (byte)4;
+                        buffer[j++] = (NormalFunction.inTheHW32List(xInnerVersion)) ? (byte)5 : (byte)4;
                         break;
                     }
                 case 0x19:
@@ -489,7 +489,7 @@ namespace gFunction
                         {
                             // The byte count here must agree with the length chosen for the same
                             // list check in the first switch: 3 bytes versus 2.
-                            if (NormalFunction.inTheHW32List(monitorID))
+                            if (NormalFunction.inTheHW32List(xInnerVersion))
                             {
                                 buffer[j++] = Convert.ToByte((Snr >> 8 >> 8) % 256);
                                 buffer[j++] = Convert.ToByte((Snr >> 8) % 256);
@@ -511,7 +511,7 @@ namespace gFunction
                         }
                     case 0xD0:
                         {
-                            if (NormalFunction.inTheHW32List(monitorID))
+                            if (NormalFunction.inTheHW32List(xInnerVersion))
                             {
                                 buffer[j++] = Convert.ToByte(Snr >> 8 >> 8 >> 8);
                             }
@@ -539,9 +539,9 @@ namespace gFunction
             #region 计算校验并插入数据包
             // Sums every byte from the control byte through the last data byte, before escaping,
             // and stores its low 16 bits big-endian.
-            int chenkSum = CheckSum(buffer, 1, j - 1);
-            buffer[j++] = Convert.ToByte((chenkSum >> 8) % 256);
-            buffer[j++] = Convert.ToByte(chenkSum % 256);
+            int checkSum = CheckSum(buffer, 1, j - 1);
+            buffer[j++] = Convert.ToByte((checkSum >> 8) % 256);
+            buffer[j++] = Convert.ToByte(checkSum % 256);
             buffer[j++] = 0xB7;
 
             //转义
@@ -569,12 +569,12 @@ namespace gFunction
                 }
             }
 
-            byte[] sum = new byte[j];
+            byte[] frame = new byte[j];
             for (int i = 0; i < j; i++)
             {
-                sum[i] = buffer[i];
+                frame[i] = buffer[i];
             }
-            return sum;
+            return frame;
             #endregion
         }
 
@@ -744,19 +744,19 @@ namespace gFunction
         /// </summary>
         public byte String2Byte(Int32 Str)
         {
-            string xx = Str.ToString();
+            string str10to16 = Str.ToString();
             int RT = 0;
 
-            for (int i = 0; i < xx.Length; i++)
+            for (int i = 0; i < str10to16.Length; i++)
             {
-                if (Convert.ToChar(xx.Substring(i, 1)) >= Convert.ToChar("A"))
+                if (Convert.ToChar(str10to16.Substring(i, 1)) >= Convert.ToChar("A"))
                 {
-                    RT = (RT << 4) + Convert.ToChar(xx.Substring(i, 1)) - Convert.ToChar("A") + 10;
+                    RT = (RT << 4) + Convert.ToChar(str10to16.Substring(i, 1)) - Convert.ToChar("A") + 10;
 
                 }
                 else
                 {
-                    RT = (RT << 4) + Convert.ToChar(xx.Substring(i, 1)) - Convert.ToChar("0");
+                    RT = (RT << 4) + Convert.ToChar(str10to16.Substring(i, 1)) - Convert.ToChar("0");
                 }
             }
             return Convert.ToByte(RT);
@@ -772,75 +772,75 @@ namespace gFunction
             NormalFunction nf = new NormalFunction();
             if (nf.GetVersion().StartsWith("78786"))
             {
-                string str12 = Convert.ToString(OperaCode).PadLeft(2, '0');
+                string OpRes = Convert.ToString(OperaCode).PadLeft(2, '0');
                 // Each Replace works on the whole string, so a code is matched as text rather than
                 // looked up as a number.
-                str12 = str12.Replace("01", "红外闭合");
-                str12 = str12.Replace("02", "红外断开");
-                str12 = str12.Replace("03", "防拆开");
-                str12 = str12.Replace("04", "防拆关");
-                str12 = str12.Replace("05", "上锁");
-                str12 = str12.Replace("06", "开锁");
-                str12 = str12.Replace("07", "闭锁进门按钮");
-                str12 = str12.Replace("08", "闭锁出门按钮");
-                str12 = str12.Replace("09", "");
-                str12 = str12.Replace("10", "紧急按钮");
-                str12 = str12.Replace("11", "两人同时进仓");
-                str12 = str12.Replace("12", "两人解锁");
-                str12 = str12.Replace("13", "外部报警触发");
-                str12 = str12.Replace("14", "外部报警解除");
-                str12 = str12.Replace("15", "门锁异常-长时间未关门");
-                str12 = str12.Replace("16", "舱内有人倒地");
-                str12 = str12.Replace("17", "人员超时");
-                str12 = str12.Replace("18", "进门按钮");
-                str12 = str12.Replace("19", "出门按钮");
-                return str12;
+                OpRes = OpRes.Replace("01", "红外闭合");
+                OpRes = OpRes.Replace("02", "红外断开");
+                OpRes = OpRes.Replace("03", "防拆开");
+                OpRes = OpRes.Replace("04", "防拆关");
+                OpRes = OpRes.Replace("05", "上锁");
+                OpRes = OpRes.Replace("06", "开锁");
+                OpRes = OpRes.Replace("07", "闭锁进门按钮");
+                OpRes = OpRes.Replace("08", "闭锁出门按钮");
+                OpRes = OpRes.Replace("09", "");
+                OpRes = OpRes.Replace("10", "紧急按钮");
+                OpRes = OpRes.Replace("11", "两人同时进仓");
+                OpRes = OpRes.Replace("12", "两人解锁");
+                OpRes = OpRes.Replace("13", "外部报警触发");
+                OpRes = OpRes.Replace("14", "外部报警解除");
+                OpRes = OpRes.Replace("15", "门锁异常-长时间未关门");
+                OpRes = OpRes.Replace("16", "舱内有人倒地");
+                OpRes = OpRes.Replace("17", "人员超时");
+                OpRes = OpRes.Replace("18", "进门按钮");
+                OpRes = OpRes.Replace("19", "出门按钮");
+                return OpRes;
             }
             {
-                string str12 = Convert.ToString(OperaCode).PadLeft(2, '0');
-                str12 = str12.Replace("00", "正常通过");
-                str12 = str12.Replace("01", "超级密码开门");
-                str12 = str12.Replace("03", "组合卡①");
-                str12 = str12.Replace("04", "组合卡②");
-                str12 = str12.Replace("05", "胁迫码开门");
-                str12 = str12.Replace("06", "卡过期");
-                str12 = str12.Replace("07", "读头被拆");
-                str12 = str12.Replace("08", "互锁错");
-                str12 = str12.Replace("09", "无此卡");
-                str12 = str12.Replace("10", "防反潜，无法开门");
-                str12 = str12.Replace("11", "卡无权");
-                str12 = str12.Replace("12", "门常闭");
-                str12 = str12.Replace("13", "密码错");
-                str12 = str12.Replace("14", "开门超时报警");
-                str12 = str12.Replace("15", "非法开门报警");
-                str12 = str12.Replace("16", "另一扇门未关");
-                str12 = str12.Replace("17", "另一扇门未锁");
-                str12 = str12.Replace("18", "出门按钮开门");
-                str12 = str12.Replace("24", "出门按钮互锁错");
-                str12 = str12.Replace("26", "出门按钮防反潜错");
-                str12 = str12.Replace("27", "等待确认");
-                str12 = str12.Replace("32", "紧急闭锁事件发生");
-                str12 = str12.Replace("33", "双开发生");
-                str12 = str12.Replace("34", "复位按钮发生");
-                str12 = str12.Replace("35", "紧急闭锁状态下刷卡");
-                str12 = str12.Replace("36", "双开状态下刷卡");
-                str12 = str12.Replace("37", "当前锁处于闭锁状态");
-                str12 = str12.Replace("38", "常开状态");
-                str12 = str12.Replace("39", "等待确认");
-                str12 = str12.Replace("40", "确认通过");
-                str12 = str12.Replace("41", "正常进门");
-                str12 = str12.Replace("42", "正常出门");
-                str12 = str12.Replace("43", "胁迫卡事件");
-                str12 = str12.Replace("44", "组合卡④");
-                str12 = str12.Replace("45", "组合卡⑤");
-                str12 = str12.Replace("46", "紧急闭锁无法开门");
-                str12 = str12.Replace("48", "互锁错");
-                str12 = str12.Replace("49", "胁迫卡事件");
-                str12 = str12.Replace("50", "确认模式打开");
-                str12 = str12.Replace("51", "确认模式关闭");
-                str12 = str12.Replace("52", "双开模式打开");
-                str12 = str12.Replace("53", "双开模式关闭");
-                return str12;
+                string OpRes = Convert.ToString(OperaCode).PadLeft(2, '0');
+                OpRes = OpRes.Replace("00", "正常通过");
+                OpRes = OpRes.Replace("01", "超级密码开门");
+                OpRes = OpRes.Replace("03", "组合卡①");
+                OpRes = OpRes.Replace("04", "组合卡②");
+                OpRes = OpRes.Replace("05", "胁迫码开门");
+                OpRes = OpRes.Replace("06", "卡过期");
+                OpRes = OpRes.Replace("07", "读头被拆");
+                OpRes = OpRes.Replace("08", "互锁错");
+                OpRes = OpRes.Replace("09", "无此卡");
+                OpRes = OpRes.Replace("10", "防反潜，无法开门");
+                OpRes = OpRes.Replace("11", "卡无权");
+                OpRes = OpRes.Replace("12", "门常闭");
+                OpRes = OpRes.Replace("13", "密码错");
+                OpRes = OpRes.Replace("14", "开门超时报警");
+                OpRes = OpRes.Replace("15", "非法开门报警");
+                OpRes = OpRes.Replace("16", "另一扇门未关");
+                OpRes = OpRes.Replace("17", "另一扇门未锁");
+                OpRes = OpRes.Replace("18", "出门按钮开门");
+                OpRes = OpRes.Replace("24", "出门按钮互锁错");
+                OpRes = OpRes.Replace("26", "出门按钮防反潜错");
+                OpRes = OpRes.Replace("27", "等待确认");
+                OpRes = OpRes.Replace("32", "紧急闭锁事件发生");
+                OpRes = OpRes.Replace("33", "双开发生");
+                OpRes = OpRes.Replace("34", "复位按钮发生");
+                OpRes = OpRes.Replace("35", "紧急闭锁状态下刷卡");
+                OpRes = OpRes.Replace("36", "双开状态下刷卡");
+                OpRes = OpRes.Replace("37", "当前锁处于闭锁状态");
+                OpRes = OpRes.Replace("38", "常开状态");
+                OpRes = OpRes.Replace("39", "等待确认");
+                OpRes = OpRes.Replace("40", "确认通过");
+                OpRes = OpRes.Replace("41", "正常进门");
+                OpRes = OpRes.Replace("42", "正常出门");
+                OpRes = OpRes.Replace("43", "胁迫卡事件");
+                OpRes = OpRes.Replace("44", "组合卡④");
+                OpRes = OpRes.Replace("45", "组合卡⑤");
+                OpRes = OpRes.Replace("46", "紧急闭锁无法开门");
+                OpRes = OpRes.Replace("48", "互锁错");
+                OpRes = OpRes.Replace("49", "胁迫卡事件");
+                OpRes = OpRes.Replace("50", "确认模式打开");
+                OpRes = OpRes.Replace("51", "确认模式关闭");
+                OpRes = OpRes.Replace("52", "双开模式打开");
+                OpRes = OpRes.Replace("53", "双开模式关闭");
+                return OpRes;
             }
         }
         #endregion
