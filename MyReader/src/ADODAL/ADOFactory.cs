@@ -103,9 +103,6 @@ namespace ADODAL
             //application path
             string path = Assembly.GetEntryAssembly().Location;
 
-            //application configuration file
-            string conFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
-
             //open
             System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
 
@@ -113,9 +110,7 @@ namespace ADODAL
             ConnectionStringsSection csSection = config.GetSection("connectionStrings") as ConnectionStringsSection;
 
             //connection name
-            string MMconnection = csSection.ConnectionStrings["cnnUsed"].ConnectionString;
-
-            return MMconnection;
+            return csSection.ConnectionStrings["cnnUsed"].ConnectionString;
            
         }
 
@@ -125,8 +120,7 @@ namespace ADODAL
         /// </summary>
         public OleDbDataReader GetRecordset(CommandType cmdType, string cmdText, params OleDbParameter[] cmdParms)
         {
-            OleDbDataReader dr = ADOHelper.ExecuteReader(ADOHelper.CONN_ACCESS(), cmdType, cmdText, cmdParms);
-            return dr;
+            return ADOHelper.ExecuteReader(ADOHelper.CONN_ACCESS(), cmdType, cmdText, cmdParms);
         }
 
         public int UpdateRecordset(string MyText)

@@ -48,7 +48,7 @@ namespace MyReader
             byte[] MyKey = Encoding.Default.GetBytes(xXQDM.PadRight(8, '0').Substring(0, 8));
             byte[] EncryptArray = Encoding.Default.GetBytes("CHANGEME");
             byte[] desKey = new byte[8];
-            string ksystr = DES.Encrypt(EncryptArray, MyKey, ref desKey);
+            DES.Encrypt(EncryptArray, MyKey, ref desKey);
 
             byte[] MyckKey = new byte[8];
             strHex2arrayByte(xCardID, ref MyckKey);

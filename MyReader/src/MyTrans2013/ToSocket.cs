@@ -42,7 +42,7 @@ namespace MyTrans2013
                 ReceiveBufLen = 0;
                 try
                 {
-                    int iSendTrans = xSocket.SendTo(xDataBuff, 0, xDataBuff.Length, SocketFlags.None, tempRemoteEP);
+                    xSocket.SendTo(xDataBuff, 0, xDataBuff.Length, SocketFlags.None, tempRemoteEP);
                     if (csjTerminalNum.ToString().PadRight(2, '0').Substring(1, 1) != "7")
                         System.Threading.Thread.Sleep(125);
                     DateTime dt1 = DateTime.Now;
@@ -106,7 +106,7 @@ namespace MyTrans2013
         /// <param name="xRetBuff">返回的数据</param>
         public void csjSendTrans(byte[] xDataBuff, ref byte[] xRetBuff)
         {
-            int iSendTrans = xSocket.SendTo(xDataBuff, 0, xDataBuff.Length, SocketFlags.None, tempRemoteEP);
+            xSocket.SendTo(xDataBuff, 0, xDataBuff.Length, SocketFlags.None, tempRemoteEP);
 
             DateTime dt1 = DateTime.Now;
             while (DateTime.Now.Subtract(dt1).TotalMilliseconds < xSocket.ReceiveTimeout)

@@ -28,8 +28,7 @@ namespace SQLDAL
 			}
 		}
 		public SqlDataReader GetRecordset(CommandType cmdType, string cmdText, params SqlParameter[] cmdParms){
-			SqlDataReader dr = SQLHelper.ExecuteReader(SQLHelper.CONN_SQL(), cmdType, cmdText, cmdParms);
-			return dr;
+			return SQLHelper.ExecuteReader(SQLHelper.CONN_SQL(), cmdType, cmdText, cmdParms);
 		}
 
 		

@@ -32,8 +32,6 @@ namespace SQLDAL
         {
             string exeFile = System.Reflection.Assembly.GetEntryAssembly().Location;
 
-            string exeConfigPath = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
-
             Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             ConnectionStringsSection constrSection = config.GetSection("connectionStrings") as ConnectionStringsSection;
 

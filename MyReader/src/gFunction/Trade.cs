@@ -30,7 +30,6 @@ using System.Data;
             byte[] Result = new byte[1024];
             Result[Size++] = (byte)0xB7;            //首标记
             Result[Size++] = (byte)1;             //指令源地址
-            string hDeviceNum = DeviceNum.ToString("X4");
             Result[Size++] = System.Convert.ToByte(dn >> 8);    //目的地址高字节
             Result[Size++] = System.Convert.ToByte(dn % 0x100);    //目的地址低字节
 
@@ -543,7 +542,6 @@ using System.Data;
             byte[] Result = new byte[1024];
             Result[Size++] = (byte)0xB7;            //首标记
             Result[Size++] = (byte)1;             //指令源地址
-            string hDeviceNum = DeviceNum.ToString("X4");
             Result[Size++] = System.Convert.ToByte(dn >> 8);    //目的地址高字节
             Result[Size++] = System.Convert.ToByte(dn % 0x100);    //目的地址低字节
 

@@ -89,7 +89,6 @@ namespace MyTrans2013
                         int count;
                         try { count = MySerialPort.Read(readBuffer, 0, MySerialPort.ReadBufferSize); }
                         catch (TimeoutException) { continue; }
-                        String SerialIn = System.Text.Encoding.ASCII.GetString(readBuffer, 0, count);
                         if (count > 0)
                         {
                             lock (this.ReceiveBuf)

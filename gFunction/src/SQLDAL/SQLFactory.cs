@@ -35,9 +35,7 @@ namespace SQLDAL
         /// </summary>
         public static string GetStringFromDB(string sqlStr)
         {
-            string str = string.Empty;
-
-            return str;
+            return string.Empty;
         }
         /// <summary>
         /// 执行数据库事务(在同一Connection下)
@@ -207,8 +205,7 @@ namespace SQLDAL
             try
             {
                 connection.Open();
-                SqlDataReader myReader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
-                return myReader;
+                return cmd.ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch (System.Data.SqlClient.SqlException e)
             {

@@ -74,7 +74,6 @@ namespace gFunction
             cstrm.Write(inputByteArray, 0, inputByteArray.Length);
 
             cstrm.FlushFinalBlock();
-            StringBuilder sb = new StringBuilder();
             return Encoding.Default.GetString(mstrm.ToArray());
         }
 
