@@ -234,7 +234,7 @@ namespace MyTrans2013
         {
             mcastAddress = IPAddress.Parse(xIP);
             IPsender = new IPEndPoint(mcastAddress, xPortNum);
-            tempRemoteEP = (EndPoint)IPsender;
+            tempRemoteEP = IPsender;
             _IP = xIP;
             _PortNum = xPortNum;
             xInnerVersion = "";
@@ -248,7 +248,7 @@ namespace MyTrans2013
             }
             catch (SocketException ex)
             {
-                if (ex.NativeErrorCode.Equals(10035))
+                if (ex.NativeErrorCode.Equals((int)SocketError.WouldBlock))
                 {
                     if (xSocket.Poll(1000000, SelectMode.SelectWrite) && xSocket.Connected)
                         xSocket.Blocking = true;
@@ -280,7 +280,7 @@ namespace MyTrans2013
         {
             mcastAddress = IPAddress.Parse(xIP);
             IPsender = new IPEndPoint(mcastAddress, xPortNum);
-            tempRemoteEP = (EndPoint)IPsender;
+            tempRemoteEP = IPsender;
             _TerminalNum = Convert.ToInt32(xTerminalNum.ToString().PadRight(10, '0').Substring(0, 5));
             _IP = xIP;
             _PortNum = xPortNum;
@@ -301,7 +301,7 @@ namespace MyTrans2013
             }
             catch (SocketException ex)
             {
-                if (ex.NativeErrorCode.Equals(10035))
+                if (ex.NativeErrorCode.Equals((int)SocketError.WouldBlock))
                 {
                     if (xSocket.Poll(1000000, SelectMode.SelectWrite) && xSocket.Connected)
                         xSocket.Blocking = true;

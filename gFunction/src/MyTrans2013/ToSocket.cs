@@ -98,7 +98,7 @@ namespace MyTrans2013
         {
             this.mcastAddress=IPAddress.Parse(xIP);
             this.IPsender = new IPEndPoint(mcastAddress, xPortNum);
-            this.tempRemoteEP = (EndPoint)(this.IPsender);
+            this.tempRemoteEP = this.IPsender;
 
             this.xSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             this.xSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 3000);
@@ -109,7 +109,7 @@ namespace MyTrans2013
             }
             catch (SocketException ex)
             {
-                if (ex.NativeErrorCode.Equals(10035))
+                if (ex.NativeErrorCode.Equals((int)SocketError.WouldBlock))
                 {
                     if (this.xSocket.Poll(1000000, SelectMode.SelectWrite) && this.xSocket.Connected)
                     {
