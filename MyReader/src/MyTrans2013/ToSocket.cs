@@ -9,8 +9,8 @@ namespace MyTrans2013
     public class ToSocket
     {
         private Socket xSocket = null;
-        private IPAddress mcastAddress = null;
-        private IPEndPoint IPsender = null;
+        private IPAddress remoteAddress = null;
+        private IPEndPoint remoteEndPoint = null;
         private EndPoint tempRemoteEP = null;
         private byte[] ReceiveBuf = new byte[2048];
         private int ReceiveBufLen = 0;
@@ -232,9 +232,9 @@ namespace MyTrans2013
         /// <param name="xPortNum">端口号</param>
         public bool csjConnectSocket(string xIP, int xPortNum)
         {
-            mcastAddress = IPAddress.Parse(xIP);
-            IPsender = new IPEndPoint(mcastAddress, xPortNum);
-            tempRemoteEP = IPsender;
+            remoteAddress = IPAddress.Parse(xIP);
+            remoteEndPoint = new IPEndPoint(remoteAddress, xPortNum);
+            tempRemoteEP = remoteEndPoint;
             _IP = xIP;
             _PortNum = xPortNum;
             xInnerVersion = "";
@@ -278,9 +278,9 @@ namespace MyTrans2013
         /// <param name="xPortNum">端口号</param>
         public bool csjConnectSocket(string xIP, int xPortNum, int xTerminalNum, string xUserName, string xUserPwd)
         {
-            mcastAddress = IPAddress.Parse(xIP);
-            IPsender = new IPEndPoint(mcastAddress, xPortNum);
-            tempRemoteEP = IPsender;
+            remoteAddress = IPAddress.Parse(xIP);
+            remoteEndPoint = new IPEndPoint(remoteAddress, xPortNum);
+            tempRemoteEP = remoteEndPoint;
             _TerminalNum = Convert.ToInt32(xTerminalNum.ToString().PadRight(10, '0').Substring(0, 5));
             _IP = xIP;
             _PortNum = xPortNum;

@@ -19,36 +19,36 @@ namespace MyTrans2013
 
         public bool WriteCSV(String xFileName, bool xAppend, DataTable dtTable, String[] xColumnsName)
         {
-            System.IO.StreamWriter reader = null;
+            System.IO.StreamWriter writer = null;
             try
             {
-                reader = new System.IO.StreamWriter(xFileName, xAppend, Encoding.Default);
-                reader.WriteLine(String.Join(",", xColumnsName.Select(Field)));
+                writer = new System.IO.StreamWriter(xFileName, xAppend, Encoding.Default);
+                writer.WriteLine(String.Join(",", xColumnsName.Select(Field)));
 
                 String[] strArray = new String[xColumnsName.Length];
                 foreach (DataRow r in dtTable.Rows)
                 {
                     for (int i = 0; i < strArray.Length; i++)
                         strArray[i] = Field(r.ItemArray.GetValue(i).ToString());
-                    reader.WriteLine(String.Join(",", strArray));
+                    writer.WriteLine(String.Join(",", strArray));
                 }
 
-                reader.Flush();
-                reader.Close();
+                writer.Flush();
+                writer.Close();
                 return true;
             }
             catch
             {
-                if (reader != null) reader.Close();
+                if (writer != null) writer.Close();
                 return false;
             }
         }
         public bool WriteCSV(String xFileName, bool xAppend,DataGridView dgData)
         {
-            System.IO.StreamWriter reader = null;
+            System.IO.StreamWriter writer = null;
             try
             {
-                reader = new System.IO.StreamWriter(xFileName, xAppend, Encoding.Default);
+                writer = new System.IO.StreamWriter(xFileName, xAppend, Encoding.Default);
                 //写入标题
                 String output = "";
                 for (int i = 0; i < dgData.ColumnCount; i++)
@@ -57,7 +57,7 @@ namespace MyTrans2013
                 }
                 if (output.Length > 0)
                 {
-                    reader.WriteLine(output.Substring(0, output.Length - 1));
+                    writer.WriteLine(output.Substring(0, output.Length - 1));
                 }
 
                 for (int i = 0; i < dgData.Rows.Count; i++)
@@ -69,17 +69,17 @@ namespace MyTrans2013
                     }
                     if (output.Length > 0)
                     {
-                        reader.WriteLine(output.Substring(0, output.Length - 1));
+                        writer.WriteLine(output.Substring(0, output.Length - 1));
                     }
                 }
 
-                reader.Flush();
-                reader.Close();
+                writer.Flush();
+                writer.Close();
                 return true;
             }
             catch( Exception)
             {
-                if (reader != null) reader.Close();
+                if (writer != null) writer.Close();
                 return false;
             }
         }

@@ -15,8 +15,8 @@ namespace MyTrans2013
     {
         private Socket xSocket;
 
-        private IPAddress mcastAddress;
-        private IPEndPoint IPsender;
+        private IPAddress remoteAddress;
+        private IPEndPoint remoteEndPoint;
         private EndPoint tempRemoteEP;
 
         private byte[] ReceiveBuf = new byte[1024];
@@ -96,9 +96,9 @@ namespace MyTrans2013
         /// </summary>
         public bool csjConnectSocket(String xIP,int xPortNum)
         {
-            this.mcastAddress=IPAddress.Parse(xIP);
-            this.IPsender = new IPEndPoint(mcastAddress, xPortNum);
-            this.tempRemoteEP = this.IPsender;
+            this.remoteAddress=IPAddress.Parse(xIP);
+            this.remoteEndPoint = new IPEndPoint(remoteAddress, xPortNum);
+            this.tempRemoteEP = this.remoteEndPoint;
 
             this.xSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             this.xSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 3000);

@@ -253,9 +253,9 @@ namespace gFunction
 			DataSet ds=	dal.GetDataSet("Select * from sSystemPara");
 			if (ds.Tables[0].Rows.Count>0)
 			{
-				bool rrr = System.Convert.ToBoolean(ds.Tables[0].Rows[0]["EnFirstCard"]);
+				bool enabled = System.Convert.ToBoolean(ds.Tables[0].Rows[0]["EnFirstCard"]);
 				ds.Dispose();
-				return rrr;
+				return enabled;
 			}
 			ds.Dispose();
 				return false;
@@ -267,9 +267,9 @@ namespace gFunction
 			DataSet ds=	dal.GetDataSet("Select * from sSystemPara");
 			if (ds.Tables[0].Rows.Count>0)
 			{
-				bool rrr = System.Convert.ToBoolean(ds.Tables[0].Rows[0]["enClearWarrant"]);
+				bool enabled = System.Convert.ToBoolean(ds.Tables[0].Rows[0]["enClearWarrant"]);
 				ds.Dispose();
-				return rrr;
+				return enabled;
 			}
 			ds.Dispose();
 
